@@ -186,9 +186,9 @@ namespace CANNEX_Control
 
             // Sequence index is 32 bits sent as two 16-bit words, the high word at bytes 2-3 and
             // the low word at bytes 0-1, each word high byte first. Bytes 00 05 00 01 give
-            // 0x00010005 = 65541. The first product is int arithmetic, so a byte 2 of 0x80 or more
-            // overflows to a negative value before the cast to long.
-            long ii_l = (long)(receiveBytes[2] * 0x1000000) + (receiveBytes[3] * 0x10000) + (receiveBytes[0] * 0x100) + receiveBytes[1];
+            // 0x00010005 = 65541. Byte 2 is widened to long before the multiply, so values at or
+            // above 0x80000000 stay positive.
+            long ii_l = (long)receiveBytes[2] * 0x1000000 + (receiveBytes[3] * 0x10000) + (receiveBytes[0] * 0x100) + receiveBytes[1];
             // Timestamp uses the same word-swapped layout at bytes 4-7. Byte 6 is multiplied as
             // decimal so values at or above 0x80000000 stay positive. Bytes 00 64 00 00 give 100,
             // which the next line turns into 1.00.
