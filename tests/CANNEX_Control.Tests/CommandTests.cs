@@ -1,5 +1,5 @@
-using System.Text;
 using Xunit;
+using static CANNEX_Control.Tests.MonitorFixture;
 
 namespace CANNEX_Control.Tests
 {
@@ -15,8 +15,6 @@ namespace CANNEX_Control.Tests
             eth = fixture.Ethernet;
             f.Reset();
         }
-
-        static byte[] Tagged(string tag, params byte[] rest) => Encoding.ASCII.GetBytes(tag).Concat(rest).ToArray();
 
         [Fact]
         public void CommandsReachTheMonitorInTheirWireLayout()
@@ -56,7 +54,7 @@ namespace CANNEX_Control.Tests
             eth.Send_GETMBX(2, 1, bytes => got = bytes);
             Assert.Equal(Tagged("GETMBX", 2, 1), f.NextCommand(out var from));
             f.Monitor.Send(Tagged("GETMBX", 2, 1, 0), 9, from);
-            MonitorFixture.WaitUntil(() => got is not null);
+            WaitUntil(() => got is not null);
             Assert.Equal(Tagged("GETMBX", 2, 1, 0), got);
 
             got = null;
@@ -64,7 +62,7 @@ namespace CANNEX_Control.Tests
             eth.Send_FMIF();
             Assert.Equal(Tagged("FMIF"), f.NextCommand(out from));
             f.Monitor.Send(Tagged("info"), 4, from);
-            MonitorFixture.WaitUntil(() => got is not null);
+            WaitUntil(() => got is not null);
             Assert.Equal(Tagged("info"), got);
         }
     }

@@ -60,6 +60,8 @@ namespace CANNEX_Control.Tests
             b[at + 3] = (byte)(value >> 16);
         }
 
+        public static byte[] Tagged(string tag, params byte[] rest) => System.Text.Encoding.ASCII.GetBytes(tag).Concat(rest).ToArray();
+
         public static byte[] Frame(uint index, uint time, ushort step, ushort err, uint id, params byte[] data)
         {
             var b = new byte[26 + data.Length];

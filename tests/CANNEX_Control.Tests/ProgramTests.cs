@@ -1,5 +1,5 @@
-using System.Text;
 using Xunit;
+using static CANNEX_Control.Tests.MonitorFixture;
 
 namespace CANNEX_Control.Tests
 {
@@ -17,8 +17,6 @@ namespace CANNEX_Control.Tests
             lock (Program.m_MBXTable) Program.m_MBXTable.Clear();
         }
 
-        static byte[] Tagged(string tag, params byte[] rest) => Encoding.ASCII.GetBytes(tag).Concat(rest).ToArray();
-
         [Fact]
         public void GetMbxReplyReplacesThatMailboxRowInTheTable()
         {
@@ -27,7 +25,7 @@ namespace CANNEX_Control.Tests
             Assert.Equal(Tagged("GETMBX", 5, 1), f.NextCommand(out var from));
             var reply = Tagged("GETMBX", 5, 1, 1, 3, 0x03, 0xE8, 0x56, 0x78, 0x12, 0x34, 2, 0x10, 0xAB);
             f.Monitor.Send(reply, reply.Length, from);
-            MonitorFixture.WaitUntil(() => { lock (Program.m_MBXTable) return Program.m_MBXTable[1].DLC == 2; });
+            WaitUntil(() => { lock (Program.m_MBXTable) return Program.m_MBXTable[1].DLC == 2; });
             var row = Program.m_MBXTable[1];
             Assert.Equal(2, Program.m_MBXTable.Count);
             Assert.Equal(((byte)5, (byte)1, (byte)1, (byte)3, (ushort)1000, 0x12345678u), (row.送信MBX, row.SWEEP, row.Stop, row.CS_TYPE, row.周期, row.CANID));
@@ -69,15 +67,15 @@ namespace CANNEX_Control.Tests
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
             try
             {
-                f.Send(MonitorFixture.Frame(1, 0, 0, 0, 0x100, 0xAB));
-                f.Send(MonitorFixture.Message(1, 0x0001));
-                MonitorFixture.WaitUntil(() => eth.LoggingRequest);
+                f.Send(Frame(1, 0, 0, 0, 0x100, 0xAB));
+                f.Send(Message(1, 0x0001));
+                WaitUntil(() => eth.LoggingRequest);
                 Program.WriteLog(eth, path);
                 Assert.False(eth.LoggingRequest);
 
-                f.Send(MonitorFixture.Frame(2, 0, 0, 0, 0x200));
-                f.Send(MonitorFixture.Message(2, 0x0001));
-                MonitorFixture.WaitUntil(() => eth.LoggingRequest);
+                f.Send(Frame(2, 0, 0, 0, 0x200));
+                f.Send(Message(2, 0x0001));
+                WaitUntil(() => eth.LoggingRequest);
                 Program.WriteLog(eth, path);
 
                 var lines = File.ReadAllLines(path);
