@@ -922,9 +922,9 @@ namespace CANNEX_Control
         /// <param name="MBX"></param>
         public void Send_DEL(byte MBX)
         {
-            // Only mailboxes 0-14 and the sweep mailbox 99 are accepted. Anything else is dropped
+            // Only mailboxes 0-15 and the sweep mailbox 99 are accepted. Anything else is dropped
             // without sending. The same range applies to TSTOP, TACTV and CS.
-            if (!((MBX == 99) | (MBX <= 14))) return;
+            if (!((MBX == 99) | (MBX <= 15))) return;
             byte[] sendBytes = new byte[4];
             byte[] bytes = Encoding.UTF8.GetBytes("DEL");
             int i = 0;
@@ -943,7 +943,7 @@ namespace CANNEX_Control
         /// </summary>
         public void Send_TSTOP(byte MBX)
         {
-            if (!((MBX == 99) | (MBX <= 14))) return;
+            if (!((MBX == 99) | (MBX <= 15))) return;
             byte[] sendBytes = new byte[6];
             byte[] bytes = Encoding.UTF8.GetBytes("TSTOP");
             int i = 0;
@@ -962,7 +962,7 @@ namespace CANNEX_Control
         /// </summary>
         public void Send_TACTV(byte MBX)
         {
-            if (!((MBX == 99) | (MBX <= 14))) return;
+            if (!((MBX == 99) | (MBX <= 15))) return;
             byte[] sendBytes = new byte[6];
             byte[] bytes = Encoding.UTF8.GetBytes("TACTV");
             int i = 0;
@@ -988,7 +988,7 @@ namespace CANNEX_Control
         /// <param name="CS_TYPE"></param>
         public void Send_CS(byte MBX, byte CS_TYPE)
         {
-            if (!((MBX == 99) | (MBX <= 14))) return;
+            if (!((MBX == 99) | (MBX <= 15))) return;
             if (CS_TYPE > 4) return;
             byte[] sendBytes = new byte[4];
             byte[] bytes = Encoding.UTF8.GetBytes("CS");

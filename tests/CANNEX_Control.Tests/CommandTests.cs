@@ -32,15 +32,15 @@ namespace CANNEX_Control.Tests
         [Fact]
         public void MailboxCommandsOutsideTheirRangeSendNothing()
         {
-            eth.Send_DEL(15);
+            eth.Send_DEL(16);
             eth.Send_TSTOP(98);
             eth.Send_TACTV(100);
-            eth.Send_CS(15, 1);
+            eth.Send_CS(16, 1);
             eth.Send_CS(1, 5);
             eth.Send_CS(99, 4);
             Assert.Equal(Tagged("CS", 99, 4), f.NextCommand());
-            eth.Send_DEL(14);
-            Assert.Equal(Tagged("DEL", 14), f.NextCommand());
+            eth.Send_DEL(15);
+            Assert.Equal(Tagged("DEL", 15), f.NextCommand());
             eth.Send_TSTOP(0);
             Assert.Equal(Tagged("TSTOP", 0), f.NextCommand());
             eth.Send_TACTV(99);
