@@ -44,7 +44,7 @@ namespace CANNEX_Control
         private bool m_LoggingRequest;
         private double m_バス占有率;
         private int m_RcvPacketCount;
-        private int m_ErorCount;
+        private int m_ErrorCount;
         private long m_MissingCount;
         private long m_lastRcvIndex;
         private bool m_IsRcvFirstData;
@@ -117,7 +117,7 @@ namespace CANNEX_Control
         {
             m_バス占有率 = 0;
             m_RcvPacketCount = 0;
-            m_ErorCount = 0;
+            m_ErrorCount = 0;
             m_MissingCount = 0;
             for (int i = 0; i < m_ErrorCountArray.Length; i++)
             {
@@ -130,7 +130,7 @@ namespace CANNEX_Control
         }
         public int ErrorCount
         {
-            get { return m_ErorCount; }
+            get { return m_ErrorCount; }
         }
         public long MissingCount
         {
@@ -159,7 +159,7 @@ namespace CANNEX_Control
         public void Start()
         {
             m_バス占有率 = 0;
-            m_ErorCount = 0;
+            m_ErrorCount = 0;
             for (int i = 0; i < m_ErrorCountArray.Length; i++)
             {
                 m_ErrorCountArray[i] = 0;
@@ -188,14 +188,14 @@ namespace CANNEX_Control
             // the low word at bytes 0-1, each word high byte first. Bytes 00 05 00 01 give
             // 0x00010005 = 65541. Byte 2 is widened to long before the multiply, so values at or
             // above 0x80000000 stay positive.
-            long ii_l = (long)receiveBytes[2] * 0x1000000 + (receiveBytes[3] * 0x10000) + (receiveBytes[0] * 0x100) + receiveBytes[1];
+            long index_l = (long)receiveBytes[2] * 0x1000000 + (receiveBytes[3] * 0x10000) + (receiveBytes[0] * 0x100) + receiveBytes[1];
             // Timestamp uses the same word-swapped layout at bytes 4-7. Byte 6 is multiplied as
             // decimal so values at or above 0x80000000 stay positive. Bytes 00 64 00 00 give 100,
             // which the next line turns into 1.00.
-            decimal ts_l = (decimal)receiveBytes[6] * (decimal)0x1000000 + (decimal)(receiveBytes[7] * 0x10000) + (decimal)(receiveBytes[4] * 0x100) + receiveBytes[5];
+            decimal timestamp_l = (decimal)receiveBytes[6] * (decimal)0x1000000 + (decimal)(receiveBytes[7] * 0x10000) + (decimal)(receiveBytes[4] * 0x100) + receiveBytes[5];
             // Raw count is in hundredths, so Time holds the value in whole units with two
             // decimals.
-            ts_l /= 100;
+            timestamp_l /= 100;
             byte dir = receiveBytes[9];
             // Bus frames are dropped while stopped, but device messages (dir 1) are handled even
             // then so logging triggers and clear commands still arrive.
@@ -211,23 +211,23 @@ namespace CANNEX_Control
                 // An index of 0 is treated as a restart of the device counter: it re-baselines
                 // instead of counting a gap. On the first frame after Start the missing count is
                 // reset.
-                if (m_IsRcvFirstData && ii_l != 0)
+                if (m_IsRcvFirstData && index_l != 0)
                 {
                     // Gap between consecutive indices minus one. 10 then 13 adds 2. A repeated or
                     // lower index makes this negative and lowers the total.
-                    m_MissingCount += (ii_l - m_lastRcvIndex - 1);
-                    m_lastRcvIndex = ii_l;
+                    m_MissingCount += (index_l - m_lastRcvIndex - 1);
+                    m_lastRcvIndex = index_l;
                 }
                 else
                 {
                     m_MissingCount = 0;
                     m_IsRcvFirstData = true;
-                    m_lastRcvIndex = ii_l;
+                    m_lastRcvIndex = index_l;
                 }
                 // Step number, error flags and CAN ID are sent high byte first within each 16-bit
                 // word. The ID words are swapped like the index: bytes 20-21 are the low word.
                 ushort stepNo = (ushort)(receiveBytes[10] * 0x100 + receiveBytes[11]);
-                ushort error_byte = (ushort)(receiveBytes[16] * 0x100 + receiveBytes[17]);
+                ushort error_flags = (ushort)(receiveBytes[16] * 0x100 + receiveBytes[17]);
                 byte dir_byte = receiveBytes[19];
                 uint canID = (uint)(receiveBytes[22] * 0x1000000) + (uint)(receiveBytes[23] * 0x10000) + (uint)(receiveBytes[20] * 0x100) + receiveBytes[21];
                 byte DLC = receiveBytes[25];
@@ -235,14 +235,14 @@ namespace CANNEX_Control
                 // zero.
                 byte[] canData = new byte[64];
                 Array.Copy(receiveBytes, 26, canData, 0, DLC);
-                if (error_byte != 0)
+                if (error_flags != 0)
                 {
-                    m_ErorCount++;
+                    m_ErrorCount++;
                     // Each of the 15 counters tallies one error bit, bit 0 through bit 14. Bit 15
-                    // of error_byte is never counted in the array, only in the total.
+                    // of error_flags is never counted in the array, only in the total.
                     for (int i = 0; i < m_ErrorCountArray.Length; i++)
                     {
-                        if ((error_byte & (1 << i)) != 0)
+                        if ((error_flags & (1 << i)) != 0)
                         {
                             m_ErrorCountArray[i]++;
                         }
@@ -252,11 +252,11 @@ namespace CANNEX_Control
                 // from it by position, so entries must only ever be appended here.
                 m_CANdataList.Add(new CANData()
                 {
-                    Index = ii_l,
-                    Time = ts_l,
+                    Index = index_l,
+                    Time = timestamp_l,
                     StepNo = (decimal)stepNo,
                     Dir_byte = dir_byte,
-                    Err = error_byte,
+                    Err = error_flags,
                     ID = canID,
                     DLC = DLC,
                     D0 = canData[0],
@@ -332,11 +332,11 @@ namespace CANNEX_Control
                 {
                     m_フィルタList.Add(new CANData()
                     {
-                        Index = ii_l,
-                        Time = ts_l,
+                        Index = index_l,
+                        Time = timestamp_l,
                         StepNo = (decimal)stepNo,
                         Dir_byte = dir_byte,
-                        Err = error_byte,
+                        Err = error_flags,
                         ID = canID,
                         DLC = DLC,
                         D0 = canData[0],
@@ -410,11 +410,11 @@ namespace CANNEX_Control
                 var p = m_ID別List.FirstOrDefault(d => d.ID == canID);
                 if (p is not null)
                 {
-                    p.Index = ii_l;
-                    p.Time = ts_l;
+                    p.Index = index_l;
+                    p.Time = timestamp_l;
                     p.StepNo = (decimal)stepNo;
                     p.Dir_byte = dir_byte;
-                    p.Err = error_byte;
+                    p.Err = error_flags;
                     p.ID = canID;
                     p.DLC = DLC;
                     p.D0 = canData[0];
@@ -486,11 +486,11 @@ namespace CANNEX_Control
                 {
                     m_ID別List.Add(new CANData()
                     {
-                        Index = ii_l,
-                        Time = ts_l,
+                        Index = index_l,
+                        Time = timestamp_l,
                         StepNo = (decimal)stepNo,
                         Dir_byte = dir_byte,
-                        Err = error_byte,
+                        Err = error_flags,
                         ID = canID,
                         DLC = DLC,
                         D0 = canData[0],
@@ -636,8 +636,8 @@ namespace CANNEX_Control
                 }
                 m_CANNEX_MessageList.Add(new CANNEX_Message()
                 {
-                    Index = ii_l,
-                    Time = ts_l,
+                    Index = index_l,
+                    Time = timestamp_l,
                     ID = cannexID,
                     DLC = DLC,
                     D0 = canData[0],
