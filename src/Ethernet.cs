@@ -817,11 +817,11 @@ namespace CANNEX_Control
             sendBytes[i++] = (byte)data_baud;
 
             // UDP送信
-            var UdpSender = Properties.Settings.Default.Monitor_IPAddress;
-            const int SenderPort = 20000;
+            var monitorIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
             // All commands go out from the socket bound to port 39999 to the monitor's port 20000.
             // Replies come back on that same socket.
-            m_UdpClient_Setting.BeginSend(sendBytes, i, UdpSender, SenderPort, null, udpClient);
+            m_UdpClient_Setting.BeginSend(sendBytes, i, monitorIP, monitorPort, null, udpClient);
         }
         /// <summary>
         /// 本パーツSTOP
@@ -837,9 +837,9 @@ namespace CANNEX_Control
             }
 
             // UDP送信
-            var UdpSender = Properties.Settings.Default.Monitor_IPAddress;
-            const int SenderPort = 20000;
-            m_UdpClient_Setting.BeginSend(sendBytes, i, UdpSender, SenderPort, null, udpClient);
+            var monitorIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
+            m_UdpClient_Setting.BeginSend(sendBytes, i, monitorIP, monitorPort, null, udpClient);
         }
         /// <summary>
         /// ワンショット送信
@@ -872,9 +872,9 @@ namespace CANNEX_Control
                 sendBytes[i++] = dataArray[j];  // CANデータ
             }
             // UDP送信
-            var UdpSender = Properties.Settings.Default.Monitor_IPAddress;
-            const int SenderPort = 20000;
-            m_UdpClient_Setting.BeginSend(sendBytes, i, UdpSender, SenderPort, null, udpClient);
+            var monitorIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
+            m_UdpClient_Setting.BeginSend(sendBytes, i, monitorIP, monitorPort, null, udpClient);
         }
         /// <summary>
         /// CAN周期送信
@@ -912,9 +912,9 @@ namespace CANNEX_Control
                 sendBytes[i++] = dataArray[j];  // CANデータ
             }
             // UDP送信
-            var UdpSender = Properties.Settings.Default.Monitor_IPAddress;
-            const int SenderPort = 20000;
-            m_UdpClient_Setting.BeginSend(sendBytes, i, UdpSender, SenderPort, null, udpClient);
+            var monitorIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
+            m_UdpClient_Setting.BeginSend(sendBytes, i, monitorIP, monitorPort, null, udpClient);
         }
         /// <summary>
         /// CAN周期送信DELETE
@@ -934,9 +934,9 @@ namespace CANNEX_Control
             }
             sendBytes[i++] = MBX;
             // UDP送信
-            var UdpSender = Properties.Settings.Default.Monitor_IPAddress;
-            const int SenderPort = 20000;
-            m_UdpClient_Setting.BeginSend(sendBytes, i, UdpSender, SenderPort, null, udpClient);
+            var monitorIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
+            m_UdpClient_Setting.BeginSend(sendBytes, i, monitorIP, monitorPort, null, udpClient);
         }
         /// <summary>
         /// CAN周期送信TSTOP
@@ -953,9 +953,9 @@ namespace CANNEX_Control
             }
             sendBytes[i++] = MBX;
             // UDP送信
-            var UdpSender = Properties.Settings.Default.Monitor_IPAddress;
-            const int SenderPort = 20000;
-            m_UdpClient_Setting.BeginSend(sendBytes, i, UdpSender, SenderPort, null, udpClient);
+            var monitorIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
+            m_UdpClient_Setting.BeginSend(sendBytes, i, monitorIP, monitorPort, null, udpClient);
         }
         /// <summary>
         /// CAN周期送信TACTV
@@ -972,9 +972,9 @@ namespace CANNEX_Control
             }
             sendBytes[i++] = MBX;
             // UDP送信
-            var UdpSender = Properties.Settings.Default.Monitor_IPAddress;
-            const int SenderPort = 20000;
-            m_UdpClient_Setting.BeginSend(sendBytes, i, UdpSender, SenderPort, null, udpClient);
+            var monitorIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
+            m_UdpClient_Setting.BeginSend(sendBytes, i, monitorIP, monitorPort, null, udpClient);
         }
         /// <summary>
         /// CAN周期送信CS
@@ -1000,9 +1000,9 @@ namespace CANNEX_Control
             sendBytes[i++] = MBX;
             sendBytes[i++] = CS_TYPE;
             // UDP送信
-            var UdpSender = Properties.Settings.Default.Monitor_IPAddress;
-            const int SenderPort = 20000;
-            m_UdpClient_Setting.BeginSend(sendBytes, i, UdpSender, SenderPort, null, udpClient);
+            var monitorIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
+            m_UdpClient_Setting.BeginSend(sendBytes, i, monitorIP, monitorPort, null, udpClient);
         }
         /// <summary>
         /// CANNEX2ステップナンバー転送
@@ -1021,9 +1021,9 @@ namespace CANNEX_Control
             sendBytes[i++] = (byte)(StepNo >> 8);
             sendBytes[i++] = (byte)(StepNo & 0xFF); ;
             // UDP送信
-            var UdpSender = Properties.Settings.Default.Monitor_IPAddress;
-            const int SenderPort = 20000;
-            m_UdpClient_Setting.BeginSend(sendBytes, i, UdpSender, SenderPort, null, udpClient);
+            var monitorIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
+            m_UdpClient_Setting.BeginSend(sendBytes, i, monitorIP, monitorPort, null, udpClient);
         }
         /// <summary>
         /// MBXデータ取出し
@@ -1046,10 +1046,10 @@ namespace CANNEX_Control
             sendBytes[i++] = mbx;
             sendBytes[i++] = sweep;
 
-            const int portNumber = 20000;
-            string broadcastIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
+            string monitorIP = Properties.Settings.Default.Monitor_IPAddress;
 
-            m_UdpClient_Setting.BeginSend(sendBytes, i, broadcastIP, portNumber, null, m_UdpClient_Setting);
+            m_UdpClient_Setting.BeginSend(sendBytes, i, monitorIP, monitorPort, null, m_UdpClient_Setting);
             // The receive is armed right after the send so the mailbox reply arriving on port
             // 39999 is caught. Only one datagram is read per call.
             m_UdpClient_Setting.BeginReceive(new AsyncCallback(ReceiveCallback), m_UdpClient_Setting);
@@ -1060,9 +1060,9 @@ namespace CANNEX_Control
         public void Send_FMIF()
         {
             byte[] sendBytes = System.Text.Encoding.UTF8.GetBytes("FMIF");
-            string broadcastIP = Properties.Settings.Default.Monitor_IPAddress;
-            const int portNumber = 20000;
-            m_UdpClient_Setting.BeginSend(sendBytes, sendBytes.Length, broadcastIP, portNumber, null, m_UdpClient_Setting);
+            string monitorIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
+            m_UdpClient_Setting.BeginSend(sendBytes, sendBytes.Length, monitorIP, monitorPort, null, m_UdpClient_Setting);
         }
         /// <summary>
         /// 本体ブートローダー情報取得
@@ -1070,9 +1070,9 @@ namespace CANNEX_Control
         public void Send_FMBL()
         {
             byte[] sendBytes = System.Text.Encoding.UTF8.GetBytes("FMBL");
-            string broadcastIP = Properties.Settings.Default.Monitor_IPAddress;
-            const int portNumber = 20000;
-            m_UdpClient_Setting.BeginSend(sendBytes, sendBytes.Length, broadcastIP, portNumber, null, m_UdpClient_Setting);
+            string monitorIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
+            m_UdpClient_Setting.BeginSend(sendBytes, sendBytes.Length, monitorIP, monitorPort, null, m_UdpClient_Setting);
         }
         /// <summary>
         /// 本体ファームウェア情報取得
@@ -1080,9 +1080,9 @@ namespace CANNEX_Control
         public void Send_FMST()
         {
             byte[] sendBytes = System.Text.Encoding.UTF8.GetBytes("FMST");
-            string broadcastIP = Properties.Settings.Default.Monitor_IPAddress;
-            const int portNumber = 20000;
-            m_UdpClient_Setting.BeginSend(sendBytes, sendBytes.Length, broadcastIP, portNumber, null, m_UdpClient_Setting);
+            string monitorIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
+            m_UdpClient_Setting.BeginSend(sendBytes, sendBytes.Length, monitorIP, monitorPort, null, m_UdpClient_Setting);
         }
         /// <summary>
         /// 本体ファームウェアイレース信号
@@ -1090,9 +1090,9 @@ namespace CANNEX_Control
         public void Send_FMED()
         {
             byte[] sendBytes = System.Text.Encoding.UTF8.GetBytes("FMED");
-            string broadcastIP = Properties.Settings.Default.Monitor_IPAddress;
-            const int portNumber = 20000;
-            m_UdpClient_Setting.BeginSend(sendBytes, sendBytes.Length, broadcastIP, portNumber, null, m_UdpClient_Setting);
+            string monitorIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
+            m_UdpClient_Setting.BeginSend(sendBytes, sendBytes.Length, monitorIP, monitorPort, null, m_UdpClient_Setting);
         }
         /// <summary>
         /// 本体ファームウェアデータ送信
@@ -1102,11 +1102,11 @@ namespace CANNEX_Control
         /// <param name="size"></param>
         public void Send_FIRM_data(byte[] fileData, int index, int size)
         {
-            string broadcastIP = Properties.Settings.Default.Monitor_IPAddress;
-            const int portNumber = 20000;
+            string monitorIP = Properties.Settings.Default.Monitor_IPAddress;
+            const int monitorPort = 20000;
             // index is not used: the first size bytes of fileData are sent. The caller must pass
             // each chunk starting at offset 0.
-            m_UdpClient_Setting.BeginSend(fileData, size, broadcastIP, portNumber, null, m_UdpClient_Setting);
+            m_UdpClient_Setting.BeginSend(fileData, size, monitorIP, monitorPort, null, m_UdpClient_Setting);
         }
         #endregion
         /// <summary>
