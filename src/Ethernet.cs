@@ -192,7 +192,7 @@ namespace CANNEX_Control
             // Timestamp uses the same word-swapped layout at bytes 4-7. Byte 6 is multiplied as
             // decimal so values at or above 0x80000000 stay positive. Bytes 00 64 00 00 give 100,
             // which the next line turns into 1.00.
-            decimal timestamp_l = (decimal)receiveBytes[6] * (decimal)0x1000000 + (decimal)(receiveBytes[7] * 0x10000) + (decimal)(receiveBytes[4] * 0x100) + receiveBytes[5];
+            decimal timestamp_l = (decimal)receiveBytes[6] * 0x1000000 + receiveBytes[7] * 0x10000 + receiveBytes[4] * 0x100 + receiveBytes[5];
             // Raw count is in hundredths, so Time holds the value in whole units with two
             // decimals.
             timestamp_l /= 100;
@@ -254,7 +254,7 @@ namespace CANNEX_Control
                 {
                     Index = index_l,
                     Time = timestamp_l,
-                    StepNo = (decimal)stepNo,
+                    StepNo = stepNo,
                     Dir_byte = dir_byte,
                     Err = error_flags,
                     ID = canID,
@@ -334,7 +334,7 @@ namespace CANNEX_Control
                     {
                         Index = index_l,
                         Time = timestamp_l,
-                        StepNo = (decimal)stepNo,
+                        StepNo = stepNo,
                         Dir_byte = dir_byte,
                         Err = error_flags,
                         ID = canID,
@@ -412,7 +412,7 @@ namespace CANNEX_Control
                 {
                     p.Index = index_l;
                     p.Time = timestamp_l;
-                    p.StepNo = (decimal)stepNo;
+                    p.StepNo = stepNo;
                     p.Dir_byte = dir_byte;
                     p.Err = error_flags;
                     p.ID = canID;
@@ -488,7 +488,7 @@ namespace CANNEX_Control
                     {
                         Index = index_l,
                         Time = timestamp_l,
-                        StepNo = (decimal)stepNo,
+                        StepNo = stepNo,
                         Dir_byte = dir_byte,
                         Err = error_flags,
                         ID = canID,
@@ -864,7 +864,7 @@ namespace CANNEX_Control
             sendBytes[i++] = (byte)((CANID & 0x000000FF) >> 0);
             sendBytes[i++] = (byte)((CANID & 0xFF000000) >> 24);
             sendBytes[i++] = (byte)((CANID & 0x00FF0000) >> 16);
-            sendBytes[i++] = (byte)DLC;     // DLC
+            sendBytes[i++] = DLC;     // DLC
             // DLC is used as a raw byte count, not a CAN DLC code. Above 64, or above
             // dataArray.Length, it throws IndexOutOfRange before anything is sent.
             for (int j = 0; j < DLC; j++)
@@ -906,7 +906,7 @@ namespace CANNEX_Control
             sendBytes[i++] = (byte)((CANID & 0x000000FF) >> 0);
             sendBytes[i++] = (byte)((CANID & 0xFF000000) >> 24);
             sendBytes[i++] = (byte)((CANID & 0x00FF0000) >> 16);
-            sendBytes[i++] = (byte)DLC;     // DLC
+            sendBytes[i++] = DLC;     // DLC
             for (int j = 0; j < DLC; j++)
             {
                 sendBytes[i++] = dataArray[j];  // CANデータ
@@ -1019,7 +1019,7 @@ namespace CANNEX_Control
             }
             // Step number is sent high byte first, the same order used for received step numbers.
             sendBytes[i++] = (byte)(StepNo >> 8);
-            sendBytes[i++] = (byte)(StepNo & 0xFF); ;
+            sendBytes[i++] = (byte)(StepNo & 0xFF);
             // UDP送信
             var monitorIP = Properties.Settings.Default.Monitor_IPAddress;
             const int monitorPort = 20000;
@@ -1138,7 +1138,7 @@ namespace CANNEX_Control
             try
             {
                 IPEndPoint? ep = null; // サーバーのIPアドレスとポート
-                var rBytes = client?.EndReceive(ar, ref ep);
+                var rBytes = client.EndReceive(ar, ref ep);
                 if (m_MyDelegate is null)
                     return;
 
