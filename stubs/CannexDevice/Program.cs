@@ -7,7 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 
 var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 20000));
-var monitorPort = new IPEndPoint(IPAddress.Loopback, 40000);
+var pcReceivePort = new IPEndPoint(IPAddress.Loopback, 40000);
 string[] tags = { "GETMBX", "TSTOP", "TACTV", "RUN", "STOP", "SHOT", "STTX", "STSP", "DEL", "CS", "FMIF", "FMBL", "FMST", "FMED" };
 int[] ticksPerBit = { 40, 20, 10, 5 };   // 5 MHz ticks of one bit at 125k, 250k, 500k, 1M
 var mailboxes = new Dictionary<byte, Mailbox>();
@@ -130,7 +130,7 @@ void SendFrame(byte[] id, byte dlc, byte[] data)
     b[25] = dlc;
     data.CopyTo(b, 26);
     busTicks += (47 + 8 * dlc) * ticksPerBit[Math.Min(arbRate, 3)];
-    udp.Send(b, b.Length, monitorPort);
+    udp.Send(b, b.Length, pcReceivePort);
 }
 
 void SendMessage(uint id, params byte[] data)
@@ -142,7 +142,7 @@ void SendMessage(uint id, params byte[] data)
     PutSwapped(b, 18, id);
     b[23] = (byte)data.Length;
     data.CopyTo(b, 24);
-    udp.Send(b, b.Length, monitorPort);
+    udp.Send(b, b.Length, pcReceivePort);
 }
 
 class Mailbox
